@@ -17,9 +17,10 @@ foreach ($base in 'HKLM:\Software\Microsoft\Windows\CurrentVersion\Uninstall',
         $name = $key.GetValue('DisplayName')
         if ($name -like 'ObdeRix Windows Client*')
         {
-            $keys += "$base\$($key.PSChildName)"
+            $path = "$base\$($key.PSChildName)"
+            $keys += $path
             $locations += $key.GetValue('InstallLocation')
-            $plan += "Registration: $base\$($key.PSChildName) ($name)"
+            $plan += "Registration: $path ($name)"
         }
     }
 }
