@@ -20,10 +20,10 @@ internal static class Program
 
     private static int Main(string[] args)
     {
-        bool inspect = args.Length == 0;
+        bool confirm = args.Length == 0;
         bool apply = false;
         string root = null;
-        if (!inspect)
+        if (!confirm)
         {
             if (args[0] == "--help" && args.Length == 1)
             {
@@ -45,7 +45,7 @@ internal static class Program
         string plan = null;
         try
         {
-            if (inspect)
+            if (confirm)
             {
                 Console.WriteLine("ObdeRix Force Uninstall 1.1.0");
                 Console.WriteLine("Previewing existing ObdeRix Windows Client registrations and folders...");
@@ -75,7 +75,7 @@ internal static class Program
         {
             // Pauses only in the no-argument mode on an interactive console, so piped input never
             // blocks.
-            if (inspect && !Console.IsInputRedirected)
+            if (confirm && !Console.IsInputRedirected)
             {
                 Console.WriteLine("Press Enter to close.");
                 Console.ReadLine();
